@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ExDEGASetup
+{
+    public class App : Application
+    {
+    }
+}

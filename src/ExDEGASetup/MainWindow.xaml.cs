@@ -1,0 +1,208 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Windows;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO.Compression;
+
+namespace ExDEGASetup
+{
+    /// <summary>
+    /// MainWindow.xaml에 대한 상호 작용 논리
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+		private static string directoryPath;
+        private static string version;
+
+        private const string urlInfo = "https://www.setup-files.example/downloads/ExPADA/version.info";
+        private const string urlExDEGA = "https://www.setup-files.example/downloads/ExPADA/ExPADA ";
+
+        public MainWindow()
+        {
+            InitializeComponent();
+        }
+
+        private void SetupFileDownload(string path)
+        {
+            using (WebClient webClient = new WebClient())
+            {
+                ServicePointManager.Expect100Continue = true;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                webClient.DownloadFile(urlInfo, path + "version.info");
+                version = File.ReadAllText(path + "version.info").Trim();
+                string downloadUrl = urlExDEGA + version + ".zip";
+                string zipPath = path + "data.zip";
+                webClient.DownloadFile(downloadUrl, zipPath);
+            }
+        }
+
+        private void RunSetupFile()
+        {
+            ProcessStartInfo StartInfo = new ProcessStartInfo();
+            StartInfo.FileName = directoryPath + "setup.exe";
+            StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            StartInfo.CreateNoWindow = true;
+
+            using (Process process = Process.Start(StartInfo))
+            {
+                process.WaitForExit();
+
+                // "함께 제공된 응용 프로그램 프레임워크 버전을 찾을 수 없기 때문에...." 오류 방지
+                Process[] processList = Process.GetProcessesByName("VSTOInstaller");
+                if (processList.Length >= 1)
+                {
+                    processList[0].WaitForExit();
+                }
+                RemoveApplicationFiles();
+                RemoveSetupFile();
+                int exitCode = process.ExitCode;
+                this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(
+                delegate ()
+                {
+                    this.Close();
+                }
+                ));
+            }
+        }
+
+        private static void RemoveDownloadFile()
+        {
+            File.Delete(directoryPath + "version.info");
+            File.Delete(directoryPath + "data.zip");
+        }
+
+        private static void RemoveSetupFile()
+        {
+            File.Delete(directoryPath + "setup.exe");
+            File.Delete(directoryPath + "ExPADA.vsto");
+        }
+
+        private static void RemoveApplicationFiles()
+        {
+            DirectoryInfo folder = new DirectoryInfo(directoryPath + "Application Files");
+            if (!folder.Exists)
+                return;
+            foreach (FileInfo file in folder.GetFiles())
+            {
+                file.Delete();
+            }
+            foreach (DirectoryInfo subDirectory in folder.GetDirectories())
+            {
+                subDirectory.Delete(true);
+            }
+            Directory.Delete(directoryPath + "Application Files");
+        }
+        private void OnLoaded(object sender, RoutedEventArgs args)
+        {
+            BackgroundWorker bgWorker = new BackgroundWorker();
+            bgWorker.DoWork += new DoWorkEventHandler(DoWork);
+            bgWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(WorkerCompleted);
+            bgWorker.RunWorkerAsync();
+        }
+
+        private void WorkerCompleted(object sender, RunWorkerCompletedEventArgs args)
+        {
+            this.Close();
+        }
+
+        private void DoWork(object sender, DoWorkEventArgs args)
+        {
+            try
+            {
+                // 폴더 확인, 삭제, 생성
+                directoryPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\lordalor\\ExPADA\\";
+                if (!Directory.Exists(directoryPath))
+                {
+                    Directory.CreateDirectory(directoryPath);
+                }
+                RemoveApplicationFiles();
+                RemoveSetupFile();
+
+                // 인터넷 옵션 - 신뢰할 수 있는 사이트 목록에 추가
+                Microsoft.Win32.RegistryKey excludeProtect = Microsoft.Win32.Registry.CurrentUser.CreateSubKey
+                                        (@"Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\ZoneMap\\Domains").CreateSubKey("setup-files.example").CreateSubKey("www");
+                excludeProtect.SetValue("http", 2);
+
+                var zipPath = "data.zip";
+                if (FindSetupFile())
+                {
+                    CopySetupFile(directoryPath);
+                }
+                else
+                {
+                    SetupFileDownload(directoryPath);
+                    zipPath = "data.zip";
+                }
+
+                ZipFile.ExtractToDirectory(directoryPath + zipPath, directoryPath);
+                RemoveDownloadFile();
+
+                this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(
+                delegate ()
+                {
+                }
+                ));
+                RunBashScript();
+                RunSetupFile();
+            }
+            catch (WebException e)
+            {
+                MessageBox.Show("인터넷 환경이 원활하지 않습니다. 인터넷 연결을 확인해 주세요.", "lanvator");
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show(e.ToString());
+            }
+        }
+
+        private void RunBashScript()
+        {
+            try
+            {
+                string desktopFolder = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+                string downloadsFolder = desktopFolder.Replace("Desktop", "Downloads");
+                string downloadFolderName = "ExPADA_v" + version + "_Installer";
+                string placerPath = downloadsFolder + "\\" + downloadFolderName + "\\placer.bat";
+                string command = placerPath;
+
+                ProcessStartInfo StartInfo = new ProcessStartInfo();
+                StartInfo.CreateNoWindow = true;
+                StartInfo.FileName = "cmd.exe";
+                StartInfo.Verb = "runas";
+                StartInfo.Arguments = "/C \"" + command + "\"";
+                Process process = new Process();
+                process.StartInfo = StartInfo;
+                process.Start();
+                process.WaitForExit();
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show(e.ToString());
+            }
+        }
+
+        private void CopySetupFile(string setupPath)
+        {
+            string assemblyLocation = System.AppDomain.CurrentDomain.BaseDirectory + @"Data\";
+            string currentVersion = File.ReadAllText(assemblyLocation + @"version.info");
+            version = currentVersion.Trim();
+            File.Copy(assemblyLocation + @"ExPADA " + currentVersion + ".zip", setupPath + "data.zip");
+        }
+
+        private bool FindSetupFile()
+        {
+            string assemblyLocation = System.AppDomain.CurrentDomain.BaseDirectory + @"Data\";
+            if (!Directory.Exists(assemblyLocation))
+                return false;
+            if (!File.Exists(assemblyLocation + @"version.info"))
+                return false;
+            string currentVersion = File.ReadAllText(assemblyLocation + @"version.info");
+            if (!File.Exists(assemblyLocation + @"ExPADA " + currentVersion + ".zip"))
+                return false;
+        
+            return true;
+        }
+    }
+}
