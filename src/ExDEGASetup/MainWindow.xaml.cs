@@ -121,9 +121,13 @@ namespace ExDEGASetup
                 RemoveSetupFile();
 
                 // 인터넷 옵션 - 신뢰할 수 있는 사이트 목록에 추가
-                Microsoft.Win32.RegistryKey excludeProtect = Microsoft.Win32.Registry.CurrentUser.CreateSubKey
-                                        (@"Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\ZoneMap\\Domains").CreateSubKey("setup-files.example").CreateSubKey("www");
-                excludeProtect.SetValue("http", 2);
+                using (Microsoft.Win32.RegistryKey domains = Microsoft.Win32.Registry.CurrentUser.CreateSubKey
+                                        (@"Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\ZoneMap\\Domains"))
+                using (Microsoft.Win32.RegistryKey site = domains.CreateSubKey("setup-files.example"))
+                using (Microsoft.Win32.RegistryKey excludeProtect = site.CreateSubKey("www"))
+                {
+                    excludeProtect.SetValue("http", 2);
+                }
 
                 var zipPath = "data.zip";
                 if (FindSetupFile())
@@ -161,21 +165,20 @@ namespace ExDEGASetup
         {
             try
             {
-                string desktopFolder = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-                string downloadsFolder = desktopFolder.Replace("Desktop", "Downloads");
-                string downloadFolderName = "ExPADA_v" + version + "_Installer";
-                string placerPath = downloadsFolder + "\\" + downloadFolderName + "\\placer.bat";
+                string placerPath = System.AppDomain.CurrentDomain.BaseDirectory + "placer.bat";
                 string command = placerPath;
 
                 ProcessStartInfo StartInfo = new ProcessStartInfo();
                 StartInfo.CreateNoWindow = true;
                 StartInfo.FileName = "cmd.exe";
                 StartInfo.Verb = "runas";
-                StartInfo.Arguments = "/C \"" + command + "\"";
-                Process process = new Process();
-                process.StartInfo = StartInfo;
-                process.Start();
-                process.WaitForExit();
+                StartInfo.Arguments = "/C \"\"" + command + "\"\"";
+                using (Process process = new Process())
+                {
+                    process.StartInfo = StartInfo;
+                    process.Start();
+                    process.WaitForExit();
+                }
             }
             catch (Exception e)
             {
@@ -188,7 +191,7 @@ namespace ExDEGASetup
             string assemblyLocation = System.AppDomain.CurrentDomain.BaseDirectory + @"Data\";
             string currentVersion = File.ReadAllText(assemblyLocation + @"version.info");
             version = currentVersion.Trim();
-            File.Copy(assemblyLocation + @"ExPADA " + currentVersion + ".zip", setupPath + "data.zip");
+            File.Copy(assemblyLocation + @"ExPADA " + version + ".zip", setupPath + "data.zip", true);
         }
 
         private bool FindSetupFile()
@@ -198,7 +201,7 @@ namespace ExDEGASetup
                 return false;
             if (!File.Exists(assemblyLocation + @"version.info"))
                 return false;
-            string currentVersion = File.ReadAllText(assemblyLocation + @"version.info");
+            string currentVersion = File.ReadAllText(assemblyLocation + @"version.info").Trim();
             if (!File.Exists(assemblyLocation + @"ExPADA " + currentVersion + ".zip"))
                 return false;
         
