@@ -57,7 +57,6 @@ namespace ExDEGASetup
                 }
                 RemoveApplicationFiles();
                 RemoveSetupFile();
-                int exitCode = process.ExitCode;
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(
                 delegate ()
                 {
@@ -129,7 +128,6 @@ namespace ExDEGASetup
                     excludeProtect.SetValue("http", 2);
                 }
 
-                var zipPath = "data.zip";
                 if (FindSetupFile())
                 {
                     CopySetupFile(directoryPath);
@@ -137,10 +135,9 @@ namespace ExDEGASetup
                 else
                 {
                     SetupFileDownload(directoryPath);
-                    zipPath = "data.zip";
                 }
 
-                ZipFile.ExtractToDirectory(directoryPath + zipPath, directoryPath);
+                ZipFile.ExtractToDirectory(directoryPath + "data.zip", directoryPath);
                 RemoveDownloadFile();
 
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(
@@ -151,7 +148,7 @@ namespace ExDEGASetup
                 RunBashScript();
                 RunSetupFile();
             }
-            catch (WebException e)
+            catch (WebException)
             {
                 MessageBox.Show("인터넷 환경이 원활하지 않습니다. 인터넷 연결을 확인해 주세요.", "lanvator");
             }
@@ -166,13 +163,12 @@ namespace ExDEGASetup
             try
             {
                 string placerPath = System.AppDomain.CurrentDomain.BaseDirectory + "placer.bat";
-                string command = placerPath;
 
                 ProcessStartInfo StartInfo = new ProcessStartInfo();
                 StartInfo.CreateNoWindow = true;
                 StartInfo.FileName = "cmd.exe";
                 StartInfo.Verb = "runas";
-                StartInfo.Arguments = "/C \"\"" + command + "\"\"";
+                StartInfo.Arguments = "/C \"\"" + placerPath + "\"\"";
                 using (Process process = new Process())
                 {
                     process.StartInfo = StartInfo;
@@ -189,8 +185,7 @@ namespace ExDEGASetup
         private void CopySetupFile(string setupPath)
         {
             string assemblyLocation = System.AppDomain.CurrentDomain.BaseDirectory + @"Data\";
-            string currentVersion = File.ReadAllText(assemblyLocation + @"version.info");
-            version = currentVersion.Trim();
+            version = File.ReadAllText(assemblyLocation + @"version.info").Trim();
             File.Copy(assemblyLocation + @"ExPADA " + version + ".zip", setupPath + "data.zip", true);
         }
 
