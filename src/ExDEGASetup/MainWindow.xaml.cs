@@ -121,7 +121,7 @@ namespace ExDEGASetup
 
                 // 인터넷 옵션 - 신뢰할 수 있는 사이트 목록에 추가
                 using (Microsoft.Win32.RegistryKey domains = Microsoft.Win32.Registry.CurrentUser.CreateSubKey
-                                        (@"Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\ZoneMap\\Domains"))
+                                        (@"Software\Microsoft\Windows\CurrentVersion\Internet Settings\ZoneMap\Domains"))
                 using (Microsoft.Win32.RegistryKey site = domains.CreateSubKey("setup-files.example"))
                 using (Microsoft.Win32.RegistryKey excludeProtect = site.CreateSubKey("www"))
                 {
