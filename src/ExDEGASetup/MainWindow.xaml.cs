@@ -145,7 +145,7 @@ namespace ExDEGASetup
                 {
                 }
                 ));
-                RunBashScript();
+                RunBatchScript();
                 RunSetupFile();
             }
             catch (WebException)
@@ -158,7 +158,7 @@ namespace ExDEGASetup
             }
         }
 
-        private void RunBashScript()
+        private void RunBatchScript()
         {
             try
             {
